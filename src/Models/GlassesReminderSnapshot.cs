@@ -9,7 +9,7 @@ public sealed record GlassesReminderSnapshot(
     string State,
     int EstimateScore,
     TimeSpan MissingDuration,
-    bool ReminderDue)
+    bool ReminderDue = false)
 {
     /// <summary>
     /// Returned when the mode is off: no state, no missing time and no reminder due, with the

@@ -68,6 +68,7 @@ public sealed class DailyStatisticsService
             if(_lastSampleTime==default)
             {
                 ResetSessionBaseline(activity,visual.BlinksSession,activity.Timestamp);
+                _lastCorrectionOpportunities=learning.Opportunities;_lastEffectiveCorrections=learning.EffectiveCorrections;
                 return;
             }
 

@@ -1,0 +1,13 @@
+namespace ErgoWatchPro.Services;
+
+public enum AudioAlertCategory
+{
+    Posture,
+    Break,
+    Visual,
+    Respiratory,
+    Hygiene,
+    System,
+    Calibration,
+    Positive
+}
