@@ -1,0 +1,15 @@
+using ErgoWatchPro.Services;
+
+namespace ErgoWatchPro.Tests;
+
+public class CameraServiceTests
+{
+    [X64Fact]
+    public async Task StartAsync_WithoutCamera_ThrowsAndStaysStopped()
+    {
+        using var camera = new CameraService();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => camera.StartAsync(97, _ => Task.CompletedTask));
+        Assert.False(camera.IsRunning);
+    }
+}
