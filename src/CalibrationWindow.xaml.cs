@@ -276,7 +276,7 @@ namespace ErgoWatchPro
             FooterHintText.Text = LocalizationService.T("CalibrationDoNotMoveHint");
         }
 
-        public void ShowProcessing(string title, string phase, string detail, int progressPercent, bool indeterminate)
+        public void ShowProcessing(string title, string phase, string detail, int percent, bool animateToPercent = false)
         {
             // Reuses the Capturing state, so the primary button stays ignored while processing.
             _state = GuideState.Capturing;
@@ -286,15 +286,15 @@ namespace ErgoWatchPro
             CaptureInstructionText.Text = phase;
             CapturePhaseText.Text = detail;
             CaptureDetailText.Text = LocalizationService.T("CalibrationProcessingPleaseWait");
-            CalibrationProgress.IsIndeterminate = indeterminate;
-            // In indeterminate mode the bar's value is left untouched, but the percent text still
-            // shows the clamped input.
-            if (!indeterminate)
+            // While it animates toward the percent the bar runs indeterminate and its value is left
+            // untouched, but the percent text still shows the clamped input.
+            CalibrationProgress.IsIndeterminate = animateToPercent;
+            if (!animateToPercent)
             {
-                CalibrationProgress.Value = Math.Clamp(progressPercent, 0, 100);
+                CalibrationProgress.Value = Math.Clamp(percent, 0, 100);
             }
 
-            SampleProgressText.Text = string.Format(LocalizationService.T("CalibrationProcessingPercent"), Math.Clamp(progressPercent, 0, 100));
+            SampleProgressText.Text = string.Format(LocalizationService.T("CalibrationProcessingPercent"), Math.Clamp(percent, 0, 100));
             PrimaryButton.IsEnabled = false;
             FooterHintText.Text = LocalizationService.T("CalibrationProcessingFooter");
         }

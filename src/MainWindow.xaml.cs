@@ -2371,6 +2371,8 @@ public partial class MainWindow : Window
         if (_cameraService.IsRunning)
         {
             _sessionWatch.Restart();
+            // The frame throttle counts on the session clock, so its last time restarts with it.
+            Interlocked.Exchange(ref _lastUiAnalysisMs, 0);
         }
 
         CalibrationBadgeText.Text = CalibrationStatusText();
@@ -2699,6 +2701,8 @@ public partial class MainWindow : Window
             return;
         }
 
+        // Left and Top count only with a manual start location; the XAML centres the window.
+        WindowStartupLocation = WindowStartupLocation.Manual;
         var virtualLeft = SystemParameters.VirtualScreenLeft;
         var virtualTop = SystemParameters.VirtualScreenTop;
         var virtualWidth = Math.Max(MinWidth, SystemParameters.VirtualScreenWidth);

@@ -156,9 +156,9 @@ internal static class HudPresentation
         => value.TotalHours >= 1 ? value.ToString("hh\\:mm") : value.ToString("mm\\:ss");
 
     /// <summary>
-    /// Shared color tokens by state family, returned as (Main, Soft, Dark).
+    /// Shared color tokens by state family, returned as (Text, Pill, CardText).
     /// </summary>
-    public static (Color Main, Color Soft, Color Dark) Palette(string state) => state switch
+    public static (Color Text, Color Pill, Color CardText) Palette(string state) => state switch
     {
         "CORRECTA" => (Color.FromRgb(45, 157, 92), Color.FromRgb(232, 247, 238), Color.FromRgb(42, 105, 67)),
         "MEJORABLE" => (Color.FromRgb(207, 134, 33), Color.FromRgb(252, 244, 226), Color.FromRgb(126, 83, 24)),

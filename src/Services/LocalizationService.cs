@@ -284,7 +284,7 @@ public static class LocalizationService
         ["DeleteLocalDataDone"] = ("Datos locales borrados.", "Local data deleted."),
         ["DeleteLocalDataFailed"] = ("No se pudieron borrar todos los datos locales. Los detalles quedaron en el registro.", "Not all local data could be deleted. The details were written to the log."),
         ["LocalDataClearedDashboard"] = ("Historial, estadísticas y calibración borrados.", "History, statistics and calibration deleted."),
-        ["ErgoCoachSpeechAvailable"] = ("Reconocimiento de voz disponible", "Speech recognition available"),
+        ["ErgoCoachSpeechAvailable"] = ("Voz de Windows disponible", "Windows voice available"),
 
         // Guided break
         ["StartGuidedBreak"] = ("Empezar", "Start"),
@@ -399,5 +399,14 @@ public static class LocalizationService
         ["TrayMinimizedBalloon"] = ("ErgoWatch PRO sigue activo en la bandeja del sistema.", "ErgoWatch PRO keeps running in the notification area."),
         ["ErgoQueryNotUnderstood"] = ("No te he entendido. Inténtalo de nuevo o escribe la pregunta.", "I didn't catch that. Try again or type the question."),
         ["ErgoQuerySpeechFailed"] = ("No se pudo escuchar. Comprueba el micrófono.", "Could not listen. Check the microphone."),
+
+        // Posture guide
+        ["PostureGuideTitle"] = ("Guía de postura", "Posture guide"),
+        ["PostureGuideScreen"] = ("Pantalla: el borde superior a la altura de los ojos o un poco por debajo, justo delante de ti.", "Screen: its top edge at eye level or slightly below, straight in front of you."),
+        ["PostureGuideDistance"] = ("Distancia: a un brazo de la pantalla, la misma que fijaste al calibrar.", "Distance: an arm's length from the screen, the one you set when calibrating."),
+        ["PostureGuideHead"] = ("Cabeza: recta y centrada, sin inclinarla ni adelantarla; la barbilla ligeramente recogida.", "Head: straight and centred, neither tilted nor pushed forward; chin slightly tucked."),
+        ["PostureGuideShoulders"] = ("Hombros: relajados y a la misma altura; codos junto al cuerpo, a unos 90 grados.", "Shoulders: relaxed and level; elbows close to the body, at about 90 degrees."),
+        ["PostureGuideBack"] = ("Espalda: apoyada en el respaldo, con la zona lumbar sostenida.", "Back: against the backrest, with the lower back supported."),
+        ["PostureGuideFeet"] = ("Pies: planos en el suelo o en un reposapiés; muslos paralelos al suelo.", "Feet: flat on the floor or a footrest; thighs parallel to the floor."),
     };
 }

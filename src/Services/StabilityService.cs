@@ -20,8 +20,7 @@ public static class StabilityService
 
     public static void LogMessage(string category, string message)
     {
-        // Interim, until App joins the build: gated on App.Settings.EnableDiagnosticLogging then.
-        Write(category, message);
+        if (App.Settings.EnableDiagnosticLogging) Write(category, message);
     }
 
     private static void Write(string category, string text)

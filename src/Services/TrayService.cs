@@ -25,9 +25,6 @@ public sealed class TrayService : IDisposable
     /// </summary>
     private const int MaxTooltipLength = 127;
 
-    // Interim, until App joins the build: then this reads App.Settings (`=> App.Settings;`).
-    private static Models.AppSettings Settings { get; } = new();
-
     private readonly Window _window;
     private readonly Forms.NotifyIcon _notifyIcon;
     private readonly Forms.ContextMenuStrip _menu = new();
@@ -130,16 +127,16 @@ public sealed class TrayService : IDisposable
         _respiratory.Text = LocalizationService.T("TrayRespiratory");
         _options.Text = LocalizationService.T("TrayOptions");
         _exit.Text = LocalizationService.T("TrayExit");
-        _hud.Checked = Settings.EnableErgoHud;
-        _miniHud.Checked = Settings.EnableMiniHud;
-        _respiratory.Checked = Settings.EnableRespiratoryProtectionMode;
+        _hud.Checked = App.Settings.EnableErgoHud;
+        _miniHud.Checked = App.Settings.EnableMiniHud;
+        _respiratory.Checked = App.Settings.EnableRespiratoryProtectionMode;
         SetState(_state, _stateText);
     }
 
     public void MinimizeToTray()
     {
         _window.Hide();
-        if (Settings.EnableTrayBalloonMessages)
+        if (App.Settings.EnableTrayBalloonMessages)
             ShowNotification("ErgoWatch PRO", LocalizationService.T("TrayMinimizedBalloon"));
     }
 

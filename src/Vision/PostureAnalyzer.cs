@@ -485,8 +485,9 @@ public sealed class PostureAnalyzer : IDisposable
         {
             PersonDetected = true,
             EyeCount = m.EyeCount,
-            RightEyeDetected = m.RightEye is not null,
-            LeftEyeDetected = m.LeftEye is not null,
+            // The flags name image sides, as VisualHealthMonitor reads them: the user's right eye is on the image's left.
+            LeftEyeDetected = m.RightEye is not null,
+            RightEyeDetected = m.LeftEye is not null,
             EyeReliability = m.EyeCount == 1 ? "CONDITIONAL" : !eyes ? "UNRELIABLE" : EyesAgree(m.RightEye!.Value, m.LeftEye!.Value, f) ? "HIGH" : "MEDIUM",
             FaceCenterXPercent = (f.X + f.Width / 2.0) * 100 / size.Width,
             FaceCenterYPercent = centreY * 100 / size.Height,

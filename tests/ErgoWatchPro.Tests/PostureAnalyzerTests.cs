@@ -9,9 +9,9 @@ namespace ErgoWatchPro.Tests;
 public class PostureAnalyzerTests
 {
     private const string Cascades = "/usr/share/opencv4/haarcascades/";
-    private const string Photo = "/usr/share/doc/opencv-doc/opencv4/html/face_swapped.jpg";
+    internal const string Photo = "/usr/share/doc/opencv-doc/opencv4/html/face_swapped.jpg";
 
-    private static PostureAnalyzer NewAnalyzer() => new(
+    internal static PostureAnalyzer NewAnalyzer() => new(
         Cascades + "haarcascade_frontalface_default.xml", Cascades + "haarcascade_eye_tree_eyeglasses.xml",
         Cascades + "haarcascade_upperbody.xml", Cascades + "haarcascade_profileface.xml",
         Cascades + "haarcascade_frontalface_alt2.xml", Cascades + "face_detection_yunet_2023mar.onnx",
@@ -20,7 +20,7 @@ public class PostureAnalyzerTests
     /// <summary>
     /// The photo turned (degrees, counter-clockwise) and scaled about its centre, border replicated.
     /// </summary>
-    private static Mat Warp(Mat photo, double angle, double scale)
+    internal static Mat Warp(Mat photo, double angle, double scale)
     {
         using var matrix = Cv2.GetRotationMatrix2D(new Point2f(photo.Width / 2f, photo.Height / 2f), angle, scale);
         var warped = new Mat();
