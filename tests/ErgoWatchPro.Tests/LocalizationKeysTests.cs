@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using ErgoWatchPro.Services;
 
@@ -43,24 +44,10 @@ public sealed class LocalizationKeysTests
     {
         var keys = UsedKeys();
         Assert.True(keys.Count > 250, $"only {keys.Count} keys found: is the scan broken?");
-        // ApplyLanguage also publishes WPF resources, so the language is switched through the
-        // property it sets; T then answers as it would after ApplyLanguage.
-        var current = typeof(LocalizationService).GetProperty(nameof(LocalizationService.CurrentLanguage))!;
-        var before = LocalizationService.CurrentLanguage;
-        // An unknown key comes back as itself in both languages; an English text may equal its key.
-        var missing = new HashSet<string>(keys);
-        try
-        {
-            foreach (var language in new[] { "es", "en" })
-            {
-                current.SetValue(null, LocalizationService.NormalizeRequestedLanguage(language));
-                missing.RemoveWhere(k => LocalizationService.T(k) != k);
-            }
-        }
-        finally
-        {
-            current.SetValue(null, before);
-        }
-        Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
+        // T falls back to the other language, so both texts are read from the table itself.
+        var texts = (Dictionary<string, (string Es, string En)>)typeof(LocalizationService)
+            .GetField("Texts", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var missing = keys.Where(k => !texts.TryGetValue(k, out var t) || string.IsNullOrWhiteSpace(t.Es) || string.IsNullOrWhiteSpace(t.En));
+        Assert.Empty(missing);
     }
 }
