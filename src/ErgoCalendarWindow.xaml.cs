@@ -41,7 +41,7 @@ public partial class ErgoCalendarWindow : Window
             cell.Children.Add(new TextBlock { Text = d.ToString(), FontWeight = FontWeights.SemiBold });
             if (day is not null)
             {
-                cell.Children.Add(new TextBlock { Text = FormatDuration(day.MonitoringTime) });
+                cell.Children.Add(new TextBlock { Text = StatisticsWindow.FormatDuration(day.MonitoringTime) });
                 cell.Children.Add(new TextBlock { Text = day.PostureSamples > 0 ? $"{day.AveragePostureScore}/100" : "--" });
             }
             var border = new Border { Child = cell, BorderThickness = new Thickness(1), Margin = new Thickness(2) };
@@ -64,9 +64,4 @@ public partial class ErgoCalendarWindow : Window
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
-
-    /// <summary>
-    /// Same form as StatisticsWindow: 75 s shows "01:15", an hour or more "hh:mm:ss".
-    /// </summary>
-    private static string FormatDuration(TimeSpan value) => value.TotalHours >= 1 ? value.ToString(@"hh\:mm\:ss") : value.ToString(@"mm\:ss");
 }

@@ -417,7 +417,7 @@ namespace ErgoWatchPro
         /// The hh format shows hours modulo 24, and a duration under an hour drops the hours field
         /// entirely. Example: 75 s shows "01:15".
         /// </summary>
-        private static string FormatDuration(System.TimeSpan value) => value.TotalHours >= 1 ? value.ToString(@"hh\:mm\:ss") : value.ToString(@"mm\:ss");
+        internal static string FormatDuration(System.TimeSpan value) => value.TotalHours >= 1 ? value.ToString(@"hh\:mm\:ss") : value.ToString(@"mm\:ss");
         private sealed record RecentDayRow(string Date, string Time, string Score, string Keys, string Breaks);
         private sealed record TraceRow(string Category, string Condition, string Duration, string Percent, string Episodes, string Longest, string Confidence);
     }

@@ -21,7 +21,7 @@ public sealed class PostureAnalyzer : IDisposable
 
     private readonly CascadeClassifier _face;
     private readonly CascadeClassifier? _eyes, _openEyes, _upperBody, _profile, _faceAlt2;
-    private readonly string _yunetModel;
+    private readonly string? _yunetModel;
     private FaceDetectorYN? _yunet;
     private Size _yunetSize;
     private Rect? _trackedFace;
@@ -53,12 +53,7 @@ public sealed class PostureAnalyzer : IDisposable
         _upperBody = Load(upperBodyModel);
         _profile = Load(profileFaceModel);
         _faceAlt2 = Load(frontalFaceAlt2Model);
-        _yunetModel = yunetModel;
-        if (File.Exists(yunetModel))
-        {
-            _yunetSize = new Size(320, 320);
-            _yunet = FaceDetectorYN.Create(yunetModel, string.Empty, _yunetSize, 0.8f, 0.3f, 50);
-        }
+        _yunetModel = File.Exists(yunetModel) ? yunetModel : null;
     }
 
     /// <summary>
@@ -120,10 +115,11 @@ public sealed class PostureAnalyzer : IDisposable
         var withEyes = samples.Where(x => x.M.EyeCount == 2).Select(x => x.M).ToList();
         var withShoulders = samples.Where(x => x.M.ShoulderRight is not null).Select(x => x.M.ShoulderAngle).ToList();
         var withBody = samples.Where(x => x.M.Body is not null).Select(x => x.M.NeckOffset).ToList();
-        var width = Median(faces.Select(f => (double)f.Width));
-        _pending = new Baseline(width, Median(faces.Select(f => (double)f.Height)), Median(centersX), Median(centersY),
-            Median(withEyes.Select(x => x.Roll)), Median(withEyes.Select(x => x.Pitch)), Median(withEyes.Select(x => x.Yaw)),
-            Median(withShoulders), Median(withBody));
+        Func<IEnumerable<double>, double> median = PostureStabilityFilter.Median;
+        var width = median(faces.Select(f => (double)f.Width));
+        _pending = new Baseline(width, median(faces.Select(f => (double)f.Height)), median(centersX), median(centersY),
+            median(withEyes.Select(x => x.Roll)), median(withEyes.Select(x => x.Pitch)), median(withEyes.Select(x => x.Yaw)),
+            median(withShoulders), median(withBody));
 
         var unsteadiness = (Spread(faces.Select(f => (double)f.Width)) / width / 0.12
             + (Spread(centersX) + Spread(centersY)) / 8
@@ -187,7 +183,8 @@ public sealed class PostureAnalyzer : IDisposable
             m.Roll = Math.Atan2(b.Y - a.Y, b.X - a.X) * 180 / Math.PI;
             m.Pitch = ((a.Y + b.Y) / 2 - f.Y) * 100 / f.Height - NeutralEyeLine;
             m.Yaw = ((a.X + b.X) / 2 - (f.X + f.Width / 2.0)) * 200 / f.Width;
-            m.Glasses = GlassesScore(gray, r, l);
+            if (s.EnableGlassesReminder && s.EnableGlassesCameraEstimate)
+                m.Glasses = GlassesScore(gray, r, l);
         }
 
         m.Coverage = LowerFaceCoverage(frame, f);
@@ -218,11 +215,12 @@ public sealed class PostureAnalyzer : IDisposable
                 return (new Rect(hit.X + roi.X, hit.Y + roi.Y, hit.Width, hit.Height), 72);
         }
 
-        if (_yunet is not null)
+        if (_yunetModel is not null)
         {
-            if (_yunetSize != small.Size())
+            // Created at the detection size, and again when that changes.
+            if (_yunet is null || _yunetSize != small.Size())
             {
-                _yunet.Dispose();
+                _yunet?.Dispose();
                 _yunetSize = small.Size();
                 _yunet = FaceDetectorYN.Create(_yunetModel, string.Empty, _yunetSize, 0.8f, 0.3f, 50);
             }
@@ -346,7 +344,7 @@ public sealed class PostureAnalyzer : IDisposable
                     rows.Add(at.Y);
             }
 
-            return rows.Count * step * 2 < edges.Cols ? null : new Point((x0 + x1) / 2, top + (int)Median(rows.Select(y => (double)y)));
+            return rows.Count * step * 2 < edges.Cols ? null : new Point((x0 + x1) / 2, top + (int)PostureStabilityFilter.Median(rows.Select(y => (double)y)));
         }
 
         return Side(centre - f.Width * 6 / 5, centre - f.Width * 9 / 20) is Point right
@@ -582,12 +580,6 @@ public sealed class PostureAnalyzer : IDisposable
     private static Rect Unscale(Rect r, double k) => new((int)(r.X / k), (int)(r.Y / k), (int)(r.Width / k), (int)(r.Height / k));
 
     private static Rect Grow(Rect r, int by, Rect bounds) => new Rect(r.X - by, r.Y - by, r.Width + 2 * by, r.Height + 2 * by).Intersect(bounds);
-
-    private static double Median(IEnumerable<double> values)
-    {
-        var sorted = values.OrderBy(x => x).ToArray();
-        return sorted.Length == 0 ? 0 : sorted.Length % 2 == 1 ? sorted[sorted.Length / 2] : (sorted[sorted.Length / 2 - 1] + sorted[sorted.Length / 2]) / 2;
-    }
 
     private static double Spread(IEnumerable<double> values)
     {

@@ -278,7 +278,7 @@ public sealed class PostureStabilityFilter
         return result.Key;
     }
 
-    private static double Median(IEnumerable<double> source)
+    internal static double Median(IEnumerable<double> source)
     {
         var array = source.OrderBy(x => x).ToArray();
         if (array.Length == 0)

@@ -44,7 +44,9 @@ public sealed class MonitoringPathTests : AppDataFolder
             for (var i = 0; i < count; i++)
             {
                 var activity = Act(++second, keys: 3 * second);
-                var raw = analyzer.Analyze(frame, settings, settings.ShowCameraPreview, false, false);
+                // As in ProcessFrameAsync, the analyzer draws its preview on a copy of the camera frame.
+                using var copy = frame.Clone();
+                var raw = analyzer.Analyze(copy, settings, settings.ShowCameraPreview, false, false);
                 var contextualRaw = presence.Apply(raw, activity, settings);
                 var analysis = filter.Apply(contextualRaw, settings.PostureSmoothingWindow, settings.MinimumPostureConfidence, settings.PresenceGraceMilliseconds);
                 var breakStatus = breaks.Update(analysis, activity, settings);

@@ -1,4 +1,3 @@
-using ErgoWatchPro.Activity;
 using ErgoWatchPro.Models;
 using ErgoWatchPro.Services;
 using ErgoWatchPro.Vision;
@@ -59,11 +58,13 @@ public class PostureAnalyzerTests
             return reloaded.Analyze(frame, settings, false, false, false);
         }
 
-        Assert.Equal(("CORRECTA", "NONE"), (Judge(0, 1).State, Judge(0, 1).PrimaryIssue));
+        var straight = Judge(0, 1);
+        Assert.Equal(("CORRECTA", "NONE"), (straight.State, straight.PrimaryIssue));
         // Turning the image counter-clockwise raises the user's left side: a tilt to the right.
         Assert.Equal("HEAD_TILT_RIGHT", Judge(15, 1).PrimaryIssue);
         Assert.Equal("HEAD_TILT_LEFT", Judge(-15, 1).PrimaryIssue);
-        Assert.Equal(("TOO_CLOSE", "DEMASIADO CERCA"), (Judge(0, 1.4).PrimaryIssue, Judge(0, 1.4).State));
+        var close = Judge(0, 1.4);
+        Assert.Equal(("TOO_CLOSE", "DEMASIADO CERCA"), (close.PrimaryIssue, close.State));
         Assert.Equal("TOO_FAR", Judge(0, 0.7).PrimaryIssue);
     }
 
@@ -81,16 +82,19 @@ public class PostureAnalyzerTests
     }
 
     [Fact]
-    public void PresenceContext_RecentInputKeepsPersonPresent_UntilIdle()
+    public void PresenceContext_RecentInputOrAFaceLostAtTheEdgeKeepsPersonPresent()
     {
-        var absent = new PostureAnalysis(false, false, false, false, 0, 0, 0, 0, 0, 0, 90, 0, "NO_FACE", "SIN PRESENCIA", "No se detecta presencia", 0, 0, "NO_FACE");
         var settings = new AppSettings { AbsenceMinimumSeconds = 8 };
         var presence = new PresenceContextService();
-        ActivitySnapshot Idle(int seconds) => new(DateTime.Now, TimeSpan.FromSeconds(seconds), 10, 0, 0, 0);
 
-        var typing = presence.Apply(absent, Idle(2), settings);
+        var typing = presence.Apply(TestData.Absent, TestData.Act(0, idleSeconds: 2), settings);
         Assert.True(typing.PersonDetected);
         Assert.Equal(("ACTIVITY", "LIMITADA"), (typing.PresenceEvidence, typing.State));
-        Assert.True(presence.Apply(absent, Idle(30), settings).IsAbsent);
+        Assert.True(presence.Apply(TestData.Absent, TestData.Act(1, idleSeconds: 30), settings).IsAbsent);
+
+        // A face last seen at the frame's left edge stays present for a few seconds, without input.
+        presence.Apply(TestData.Pose() with { FaceCenterXPercent = 5 }, TestData.Act(2, idleSeconds: 30), settings);
+        Assert.Equal("CONTINUITY", presence.Apply(TestData.Absent, TestData.Act(3, idleSeconds: 30), settings).PresenceEvidence);
+        Assert.True(presence.Apply(TestData.Absent, TestData.Act(10, idleSeconds: 30), settings).IsAbsent);
     }
 }
