@@ -30,7 +30,7 @@ public partial class App : Application
         {
             // A duplicate launch only signals the running instance to come forward and then exits;
             // it never reaches the activation listener, startup registration or stability
-            // handlers.
+            // handlers. Clearing StartupUri keeps WPF from building a second MainWindow.
             try
             {
                 using var activation = EventWaitHandle.OpenExisting(ActivationEventName);
@@ -41,6 +41,7 @@ public partial class App : Application
                 // If the primary instance is still starting or closing, the safe action is still to exit this duplicate.
             }
 
+            StartupUri = null;
             Shutdown();
             return;
         }

@@ -43,7 +43,7 @@ public sealed class AppSettings
     public int AnalysisFps { get; set; } = 20;
 
     // Posture
-    public string PostureProfile { get; set; } = "Balanced";
+    public string PostureProfile { get; set; } = "";
     public string Sensitivity { get; set; } = "Normal";
     public bool EnableAdvancedPosture { get; set; } = true;
     public bool EnableHeadTilt { get; set; } = true;

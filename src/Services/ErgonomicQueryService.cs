@@ -43,7 +43,7 @@ public static class ErgonomicQueryService
     [
         (ErgonomicQueryIntent.Eyes, ["ojo", "eye", "parpad", "blink", "vista", "vision"]),
         (ErgonomicQueryIntent.Distance, ["distanc", "cerca", "lejos", "close", "far", "pantalla", "screen", "monitor"]),
-        (ErgonomicQueryIntent.Bad, ["mal", "bad", "wrong", "incorrect", "problem", "error", "fallo", "correg", "fix"]),
+        (ErgonomicQueryIntent.Bad, ["mal", "bad", "wrong", "incorrect", "problem", "error", "fallo", "correg", "corrij", "fix"]),
         (ErgonomicQueryIntent.Good, ["bien", "good", "well", "correct", "ok"]),
         (ErgonomicQueryIntent.Break, ["descans", "pausa", "break", "rest", "levant", "stand", "sentad", "sitting", "tiempo", "long"]),
         (ErgonomicQueryIntent.Posture, ["postur", "espald", "back", "cuello", "neck", "cabez", "head", "hombro", "shoulder", "silla", "chair"])

@@ -64,13 +64,14 @@ public sealed class TrayService : IDisposable
             _options, _exit
         ]);
 
-        // The state colours match the dashboard's status dots.
+        // Good, Warning and Limited take the dashboard's green, amber and grey status dots; Stopped
+        // is a lighter grey and Absent a blue.
         _stateIcons = new()
         {
             [TrayState.Stopped] = StateIcon(Drawing.Color.FromArgb(160, 160, 170)),
-            [TrayState.Good] = StateIcon(Drawing.Color.FromArgb(67, 190, 112)),
+            [TrayState.Good] = StateIcon(Drawing.Color.FromArgb(46, 150, 86)),
             [TrayState.Warning] = StateIcon(Drawing.Color.FromArgb(214, 140, 36)),
-            [TrayState.Limited] = StateIcon(Drawing.Color.FromArgb(214, 76, 76)),
+            [TrayState.Limited] = StateIcon(Drawing.Color.FromArgb(110, 106, 122)),
             [TrayState.Absent] = StateIcon(Drawing.Color.FromArgb(96, 125, 170))
         };
 

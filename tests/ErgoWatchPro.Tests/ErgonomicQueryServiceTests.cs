@@ -14,6 +14,7 @@ public class ErgonomicQueryServiceTests
     [InlineData("¿Estoy demasiado cerca de la pantalla?", ErgonomicQueryIntent.Distance)]
     [InlineData("¿Cuándo es mi próximo descanso?", ErgonomicQueryIntent.Break)]
     [InlineData("Is my posture bad?", ErgonomicQueryIntent.Bad)]
+    [InlineData("¿Qué corrijo?", ErgonomicQueryIntent.Bad)]
     [InlineData("¿Me pesan los párpados?", ErgonomicQueryIntent.Eyes)]
     [InlineData("What is the weather like today?", ErgonomicQueryIntent.Summary)]
     public void ParseIntent_MapsPresetsAndQuestions(string question, ErgonomicQueryIntent expected)

@@ -66,6 +66,12 @@ public class PostureAnalyzerTests
         var close = Judge(0, 1.4);
         Assert.Equal(("TOO_CLOSE", "DEMASIADO CERCA"), (close.PrimaryIssue, close.State));
         Assert.Equal("TOO_FAR", Judge(0, 0.7).PrimaryIssue);
+
+        // A file from before profiles holds only Sensitivity: "High" judges by the Strict thresholds,
+        // whose 7° tilt limit a 9° turn passes (Balanced allows 10°).
+        settings.PostureProfile = "";
+        settings.Sensitivity = "High";
+        Assert.Equal("HEAD_TILT_RIGHT", Judge(9, 1).PrimaryIssue);
     }
 
     [X64Fact]

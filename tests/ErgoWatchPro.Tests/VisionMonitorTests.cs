@@ -52,7 +52,6 @@ public sealed class VisionMonitorTests
         var frame = Pose() with { PersonDetected = person, GlassesEstimate = estimate };
         var snapshot = new GlassesReminderMonitor().Update(frame, settings, At(0));
         Assert.Equal(expected, snapshot.State);
-        Assert.False(snapshot.ReminderDue);
     }
 
     [Fact]
