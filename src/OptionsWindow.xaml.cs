@@ -208,7 +208,7 @@ public partial class OptionsWindow : System.Windows.Window
         SelectByTag(AnalysisFpsCombo, source.AnalysisFps.ToString());
         // Older settings may hold only Sensitivity. An unknown PostureProfile is therefore derived
         // from it, so the combo never starts on an arbitrary profile.
-        SelectByTag(PostureProfileCombo, NormalizeProfile(source.PostureProfile, source.Sensitivity));
+        SelectByTag(PostureProfileCombo, Vision.PostureAnalyzer.NormalizeProfile(source.PostureProfile, source.Sensitivity));
         SelectByTag(SmoothingCombo, source.PostureSmoothingWindow.ToString());
         SelectByTag(HudModeCombo, source.HudMode);
         SelectByTag(HudCornerCombo, source.HudCorner);
@@ -219,24 +219,6 @@ public partial class OptionsWindow : System.Windows.Window
         SelectByTag(SpeechCooldownCombo, source.SpeechCooldownSeconds.ToString());
         SelectByTag(LanguageCombo, source.Language);
         SelectByTag(ThemeCombo, source.ThemeName);
-    }
-
-    /// <summary>
-    /// Maps the legacy Sensitivity values to a profile. A recognised profile wins; "Low" becomes
-    /// Relaxed, "High" becomes Strict, and anything else, including "Normal" or empty, becomes
-    /// Balanced.
-    /// </summary>
-    private static string NormalizeProfile(string profile, string legacySensitivity)
-    {
-        if (profile is "Relaxed" or "Balanced" or "Strict")
-            return profile;
-
-        return legacySensitivity switch
-        {
-            "Low" => "Relaxed",
-            "High" => "Strict",
-            _ => "Balanced"
-        };
     }
 
     /// <summary>

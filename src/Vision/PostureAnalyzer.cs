@@ -433,11 +433,8 @@ public sealed class PostureAnalyzer : IDisposable
         if (b is not null)
         {
             // Thresholds per profile: tilt degrees, pitch %, yaw %, too close %, too far %,
-            // shoulder degrees, neck offset %. As in Options, a profile that is not one of the three
-            // names comes from the legacy Sensitivity.
-            var profile = s.PostureProfile is "Relaxed" or "Balanced" or "Strict" ? s.PostureProfile
-                : s.Sensitivity switch { "Low" => "Relaxed", "High" => "Strict", _ => "Balanced" };
-            var (tilt, down, turn, near, far, level, offset) = profile switch
+            // shoulder degrees, neck offset %.
+            var (tilt, down, turn, near, far, level, offset) = NormalizeProfile(s.PostureProfile, s.Sensitivity) switch
             {
                 "Relaxed" => (14.0, 22.0, 22.0, 130.0, 70.0, 9.0, 18.0),
                 "Strict" => (7.0, 11.0, 11.0, 115.0, 85.0, 4.0, 9.0),
@@ -498,6 +495,24 @@ public sealed class PostureAnalyzer : IDisposable
             PresenceConfidence = confidence,
             GlassesEstimate = glasses,
             GlassesScore = glassesOn && eyes ? m.Glasses : 50
+        };
+    }
+
+    /// <summary>
+    /// The posture profile that the thresholds and the Options combo follow. Older settings may hold
+    /// only Sensitivity: a recognised profile wins; otherwise "Low" becomes Relaxed, "High" becomes
+    /// Strict, and anything else, including "Normal" or empty, becomes Balanced.
+    /// </summary>
+    internal static string NormalizeProfile(string profile, string legacySensitivity)
+    {
+        if (profile is "Relaxed" or "Balanced" or "Strict")
+            return profile;
+
+        return legacySensitivity switch
+        {
+            "Low" => "Relaxed",
+            "High" => "Strict",
+            _ => "Balanced"
         };
     }
 
