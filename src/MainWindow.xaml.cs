@@ -447,7 +447,7 @@ public partial class MainWindow : Window
                 _keyboardGloveReminder.Reset(initialActivity);
                 // All monitors are rebaselined before the camera starts, so the first frame
                 // callback sees fresh state for the new session.
-                _statistics.ResetSessionBaseline(initialActivity, 0, DateTime.Now);
+                _statistics.ResetSessionBaseline(initialActivity, 0, DateTime.Now, App.Settings.SaveHistory);
 
                 await _cameraService.StartAsync(App.Settings.CameraIndex, ProcessFrameAsync);
 
@@ -572,7 +572,18 @@ public partial class MainWindow : Window
             // is detected again, and also on start, stop, options and data clearing.
             if (!_confirmedAbsenceTrackingReleased)
             {
-                _analyzer.ResetTracking();
+                // Taken under the same gate as Analyze, so a calibration running on the pool thread
+                // never sees its tracking state reset halfway.
+                await _analysisGate.WaitAsync();
+                try
+                {
+                    _analyzer.ResetTracking();
+                }
+                finally
+                {
+                    _analysisGate.Release();
+                }
+
                 _confirmedAbsenceTrackingReleased = true;
             }
         }
@@ -1978,10 +1989,11 @@ public partial class MainWindow : Window
                                 ? LocalizationService.T("CalibrationAdviceKeepStill")
                                 : LocalizationService.T("CalibrationAdviceReady");
 
-            // The consecutive count drops by one on a bad frame instead of resetting to zero, and
-            // it is capped at stableNeeded. With stableNeeded 3, the sequence good, good, bad,
-            // good gives 1, 2, 1, 2, so one noisy frame only delays the countdown.
-            stableConsecutive = framingOk
+            // A good frame is framed and steady. The consecutive count drops by one on a bad frame
+            // instead of resetting to zero, and it is capped at stableNeeded. With stableNeeded 3,
+            // the sequence good, good, bad, good gives 1, 2, 1, 2, so one noisy frame only delays
+            // the countdown.
+            stableConsecutive = framingOk && stableNow
                 ? Math.Min(stableNeeded, stableConsecutive + 1)
                 : Math.Max(0, stableConsecutive - 1);
             var canStartCountdown = stableConsecutive >= stableNeeded;
@@ -2353,7 +2365,7 @@ public partial class MainWindow : Window
         var now = DateTime.Now;
         _activityMonitor.ResetCounters();
         var activity = _activityMonitor.GetSnapshot();
-        _statistics.ResetSessionBaseline(activity, 0, now);
+        _statistics.ResetSessionBaseline(activity, 0, now, App.Settings.SaveHistory);
         _breakEngine.Reset(now, activity);
         _visualHealth.Reset(now);
         _postureFilter.Reset();

@@ -905,4 +905,15 @@ public partial class OptionsWindow : System.Windows.Window
         ThemeService.Apply(_originalTheme);
         DialogResult = false;
     }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // Closing by the title bar is a cancel too, so the live preview is undone unless Save ran.
+        if (DialogResult != true)
+        {
+            LocalizationService.ApplyLanguage(App.Settings.Language);
+            ThemeService.Apply(_originalTheme);
+        }
+        base.OnClosed(e);
+    }
 }

@@ -35,7 +35,7 @@ public sealed class CorrectionLearningService
             return Snapshot();
 
         // Placeholder issue codes never open an episode.
-        bool eligibleDeviation = posture.PrimaryIssue is not ("NONE" or "LOW_CONFIDENCE" or "NO_FACE" or "NOT_CALIBRATED");
+        bool eligibleDeviation = posture.PrimaryIssue is not ("NONE" or "LOW_CONFIDENCE" or "NO_FACE" or "FACE_NOT_MEASURABLE" or "PRESENCE_TRANSITION" or "NOT_CALIBRATED");
         // Only one episode is pending at a time; a new issue while one is pending neither replaces
         // it nor adds an opportunity.
         if (_pendingIssue is null && eligibleDeviation && posture.State != "CORRECTA")

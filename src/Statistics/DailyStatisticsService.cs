@@ -31,15 +31,17 @@ public sealed class DailyStatisticsService
         _today = Load(DateTime.Today) ?? new DailyStatistics { Date=DateTime.Today };
     }
 
-    public void ResetSessionBaseline(ActivitySnapshot activity,long blinks,DateTime now)
+    public void ResetSessionBaseline(ActivitySnapshot activity,long blinks,DateTime now,bool saveHistory=true)
     {
         lock(_sync)
         {
-            EnsureToday(now.Date);
+            EnsureToday(now.Date,saveHistory);
             _lastActivity=activity;
             _lastBlinkCount=blinks;
-            _lastCorrectionOpportunities=0;
-            _lastEffectiveCorrections=0;
+            // The learning counters are not handed in and may still hold the session's totals, so
+            // the next sample adds none of them and only becomes their baseline.
+            _lastCorrectionOpportunities=long.MaxValue;
+            _lastEffectiveCorrections=long.MaxValue;
             _lastSampleTime=now;
             _verifiedAbsenceSince=null;
             _absenceEventCounted=false;

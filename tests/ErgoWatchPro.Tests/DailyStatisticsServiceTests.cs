@@ -134,5 +134,9 @@ public sealed class DailyStatisticsServiceTests : AppDataFolder
         Assert.Empty(Directory.GetFiles(reopened.HistoryDirectory, "*.json"));
         Assert.Equal(0, reopened.GetToday().MonitoringSeconds);
         Assert.Single(NewService().GetRecentDays(7));
+        // As in clearing local data: the baseline is reset while a frame still brings the learning totals.
+        reopened.ResetSessionBaseline(Act(3), 0, Act(3).Timestamp);
+        Sample(reopened, Pose(), Act(4), opportunities: 4);
+        Assert.Equal(0, reopened.GetToday().CorrectionOpportunities);
     }
 }
