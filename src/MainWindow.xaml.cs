@@ -2365,7 +2365,9 @@ public partial class MainWindow : Window
         var now = DateTime.Now;
         _activityMonitor.ResetCounters();
         var activity = _activityMonitor.GetSnapshot();
-        _statistics.ResetSessionBaseline(activity, 0, now, App.Settings.SaveHistory);
+        // Frames still running bring the session's blink total until the visual monitor is reset
+        // below, so the last one seen is the baseline; the reset shows as a drop, which adds nothing.
+        _statistics.ResetSessionBaseline(activity, _latestVisualSnapshot?.BlinksSession ?? 0, now, App.Settings.SaveHistory);
         _breakEngine.Reset(now, activity);
         _visualHealth.Reset(now);
         _postureFilter.Reset();
