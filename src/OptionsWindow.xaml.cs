@@ -898,17 +898,15 @@ public partial class OptionsWindow : System.Windows.Window
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)
     {
-        // App.Settings still holds the last saved language and theme, because only Save writes
-        // them. Reapplying them undoes any live preview. The theme comes from the value captured
-        // at open.
-        LocalizationService.ApplyLanguage(App.Settings.Language);
-        ThemeService.Apply(_originalTheme);
+        // Closing undoes the live preview, in OnClosed.
         DialogResult = false;
     }
 
     protected override void OnClosed(EventArgs e)
     {
-        // Closing by the title bar is a cancel too, so the live preview is undone unless Save ran.
+        // Cancel and the title bar's close button both end here without Save. App.Settings still
+        // holds the last saved language and theme, because only Save writes them. Reapplying them
+        // undoes any live preview. The theme comes from the value captured at open.
         if (DialogResult != true)
         {
             LocalizationService.ApplyLanguage(App.Settings.Language);
