@@ -1790,8 +1790,7 @@ public partial class MainWindow : Window
             {
                 Owner = this
             };
-            var initialAnalysis = _latestAnalysis;
-            UpdateCalibrationGuidePreview(guide, initialAnalysis, false, LocalizationService.T("CalibrationGuideWaiting"));
+            UpdateCalibrationGuidePreview(guide, _latestAnalysis, false, LocalizationService.T("CalibrationGuideWaiting"));
             guide.ShowDialog();
         }
         finally
@@ -1965,12 +1964,12 @@ public partial class MainWindow : Window
                 && yRange <= (precision ? 20 : 23);
             // A looser range test that only applies once the loop has run at least a full window
             // of checks. It lets a user who sways slightly still pass.
-            var stableByMajority = stabilityWindowReady
+            var stableByLooseRange = stabilityWindowReady
                 && i >= recentWindow
                 && relativeScaleRange <= (precision ? 0.45 : 0.50)
                 && xRange <= (precision ? 32 : 35)
                 && yRange <= (precision ? 28 : 31);
-            var stableNow = stableByRange || stableByMajority;
+            var stableNow = stableByRange || stableByLooseRange;
             // Evidence checks need only a fraction of the recent window to be true. With a window
             // of 7 and ratio 0.15, ceil(1.05) = 2 hits are enough.
             var eyesEvidence = RecentEvidence(recentEyes, precision ? 0.20 : 0.15);
@@ -2037,9 +2036,8 @@ public partial class MainWindow : Window
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The countdown runs no analysis. It only shows the latest live analysis.
-            var countdownAnalysis = _latestAnalysis;
             guide.ShowCountdown(second);
-            UpdateCalibrationGuidePreview(guide, countdownAnalysis, true, LocalizationService.T("CalibrationAdviceReady"));
+            UpdateCalibrationGuidePreview(guide, _latestAnalysis, true, LocalizationService.T("CalibrationAdviceReady"));
             DetailText.Text = LocalizationService.T("CalibrationCountdownDashboard");
             await Task.Delay(1000, cancellationToken);
         }

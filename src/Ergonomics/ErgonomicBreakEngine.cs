@@ -66,9 +66,9 @@ namespace ErgoWatchPro.Ergonomics
 
             // Clamped to at least one minute so a zero or negative setting cannot make any single
             // absent sample count as a full break.
-            TimeSpan breakInterval = TimeSpan.FromMinutes(Math.Max(1, settings.MinimumBreakMinutes));
+            TimeSpan minimumBreak = TimeSpan.FromMinutes(Math.Max(1, settings.MinimumBreakMinutes));
 
-            // 1. Evaluate User Absence (Stand-up cycle)
+            // Evaluate user absence (stand-up cycle)
             bool isAbsent = posture.State == "SIN PRESENCIA";
             if (isAbsent)
             {
@@ -85,8 +85,8 @@ namespace ErgoWatchPro.Ergonomics
 
             // Absence and idle inputs must both cover the real standing rest.
             bool isStandingBreakComplete = isAbsent
-                && absenceDuration >= breakInterval
-                && activity.IdleTime >= breakInterval;
+                && absenceDuration >= minimumBreak
+                && activity.IdleTime >= minimumBreak;
 
             if (isStandingBreakComplete)
             {

@@ -47,36 +47,33 @@ public static class AudioService
                 return voices;
             }
 
-            dynamic? candidate = speaker;
-            collection = candidate!.GetVoices("", "");
+            collection = speaker.GetVoices("", "");
 
-            var dynamicCollection = collection;
-            var count = (int)dynamicCollection!.Count;
+            var count = (int)collection!.Count;
             for (var index = 0; index < count; index++)
             {
                 dynamic? token = null;
                 try
                 {
-                    var dynamicToken = dynamicCollection!.Item(index);
-                    token = dynamicToken;
+                    token = collection!.Item(index);
                     // The token Id is the value that SpeakSapi matches case-insensitively against
                     // the saved voice id. Entries with a blank Id are dropped.
-                    string name = dynamicToken!.Id?.ToString() ?? string.Empty;
-                    string displayName = dynamicToken!.GetDescription()?.ToString() ?? name;
+                    string id = token!.Id?.ToString() ?? string.Empty;
+                    string displayName = token!.GetDescription()?.ToString() ?? id;
                     string language = string.Empty;
                     // The Language attribute is optional for a voice. Failing to read it leaves
                     // the value empty rather than skipping the voice.
                     try
                     {
-                        language = dynamicToken!.GetAttribute("Language")?.ToString() ?? string.Empty;
+                        language = token!.GetAttribute("Language")?.ToString() ?? string.Empty;
                     }
                     catch
                     {
                     }
 
-                    if (!string.IsNullOrWhiteSpace(name))
+                    if (!string.IsNullOrWhiteSpace(id))
                     {
-                        voices.Add(new InstalledVoiceInfo(name, displayName, language));
+                        voices.Add(new InstalledVoiceInfo(id, displayName, language));
                     }
                 }
                 catch
@@ -334,13 +331,12 @@ public static class AudioService
             speaker = Activator.CreateInstance(speechType)
                 ?? throw new InvalidOperationException("Windows SAPI could not be initialized.");
 
-            dynamic candidate = speaker!;
             // An empty id or "auto" selects a voice by UI language. An id that matches no
             // installed voice leaves the default voice in place.
             if (!string.IsNullOrWhiteSpace(voiceId) &&
                 !string.Equals(voiceId, "auto", StringComparison.OrdinalIgnoreCase))
             {
-                collection = candidate!.GetVoices("", "");
+                collection = speaker!.GetVoices("", "");
                 var count = (int)collection!.Count;
                 for (var index = 0; index < count; index++)
                 {
@@ -350,7 +346,7 @@ public static class AudioService
                         item = collection!.Item(index);
                         if (string.Equals(item!.Id?.ToString(), voiceId, StringComparison.OrdinalIgnoreCase))
                         {
-                            candidate!.Voice = item;
+                            speaker!.Voice = item;
                             // Clearing the local stops the finally block from releasing the voice
                             // token that was just assigned to the speaker, which would leave it in
                             // use after release. The speaker itself is released later.
@@ -372,11 +368,11 @@ public static class AudioService
                     // SAPI language filter. If no voice matches, or the lookup throws, the default
                     // voice is kept.
                     var language = CultureInfo.CurrentUICulture.LCID.ToString("X", CultureInfo.InvariantCulture);
-                    collection = candidate!.GetVoices("Language=" + language, "");
+                    collection = speaker!.GetVoices("Language=" + language, "");
                     if ((int)collection!.Count > 0)
                     {
                         token = collection!.Item(0);
-                        candidate!.Voice = token;
+                        speaker!.Voice = token;
                     }
                 }
                 catch
@@ -386,9 +382,9 @@ public static class AudioService
 
             // Volume is clamped to SAPI's 0 to 100 range and rate to -10 to 10, so out-of-range
             // settings still speak.
-            candidate!.Volume = Math.Clamp(volume, 0, 100);
-            candidate!.Rate = Math.Clamp(rate, -10, 10);
-            candidate!.Speak(text, 0);
+            speaker!.Volume = Math.Clamp(volume, 0, 100);
+            speaker!.Rate = Math.Clamp(rate, -10, 10);
+            speaker!.Speak(text, 0);
         }
         finally
         {

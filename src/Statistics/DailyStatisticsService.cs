@@ -151,10 +151,9 @@ public sealed class DailyStatisticsService
                 _today.PostureSamples++;
                 if(posture.State!="CORRECTA")
                 {
-                    var issue=posture.PrimaryIssue;
                     // Issue names not listed here still count toward the posture totals, but
                     // toward no body-part total.
-                    if(issue is"HEAD_TILT"or"HEAD_DOWN"or"HEAD_LEFT" or "HEAD_TILT_LEFT" or "HEAD_TILT_RIGHT" or "HEAD_UP" or "HEAD_RIGHT")_today.HeadIssueSeconds += seconds;
+                    if(posture.PrimaryIssue is"HEAD_TILT"or"HEAD_DOWN"or"HEAD_LEFT" or "HEAD_TILT_LEFT" or "HEAD_TILT_RIGHT" or "HEAD_UP" or "HEAD_RIGHT")_today.HeadIssueSeconds += seconds;
                     else if(posture.PrimaryIssue is"NECK_LEFT" or "NECK_RIGHT")_today.NeckIssueSeconds += seconds;
                     else if(posture.PrimaryIssue is"SHOULDERS" or "SHOULDERS_LEFT_HIGH" or "SHOULDERS_RIGHT_HIGH")_today.ShoulderIssueSeconds += seconds;
                     else if(posture.PrimaryIssue is"TOO_CLOSE"or"TOO_FAR")_today.DistanceIssueSeconds += seconds;
@@ -207,8 +206,7 @@ public sealed class DailyStatisticsService
         if(respiratory.ModeEnabled)AddDuration(_today.FaceCoverStateSeconds,respiratory.State,seconds);
         if(glasses.ModeEnabled)AddDuration(_today.GlassesStateSeconds,glasses.State,seconds);
 
-        var detectionKey=DetectionTraceKey(posture,settings);
-        AddDuration(_today.DetectionTraceSeconds,detectionKey,seconds);
+        AddDuration(_today.DetectionTraceSeconds,DetectionTraceKey(posture,settings),seconds);
 
         // An issue is only traced when the face is visible and detection is trusted; NONE and
         // LOW_CONFIDENCE are not problems.

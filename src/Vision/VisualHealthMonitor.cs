@@ -53,19 +53,19 @@ public sealed class VisualHealthMonitor
             ResetEyeTransientState();
 
         // Only counts while the face is seen with no eyes; values are capped at 60 seconds.
-        var currentMonotonicEyeMs = !analysis.FaceDetected || analysis.EyeCount != 0 || !_eyesMissingSince.HasValue
+        var bothEyesClosedMs = !analysis.FaceDetected || analysis.EyeCount != 0 || !_eyesMissingSince.HasValue
             ? 0
             : (int)Math.Clamp((now - _eyesMissingSince.Value).TotalMilliseconds, 0, 60_000);
 
         var geometryReliable = IsEyeGeometryReliable(analysis, now);
         var closureThresholdMs = Math.Clamp(settings.ProlongedEyeClosureMilliseconds, 700, 5000);
-        var leftMonotonicMs = !_subjectLeftEyeMissingSince.HasValue
+        var leftEyeClosedMs = !_subjectLeftEyeMissingSince.HasValue
             ? 0
             : (int)Math.Clamp((now - _subjectLeftEyeMissingSince.Value).TotalMilliseconds, 0, 60_000);
-        var rightMonotonicMs = !_subjectRightEyeMissingSince.HasValue
+        var rightEyeClosedMs = !_subjectRightEyeMissingSince.HasValue
             ? 0
             : (int)Math.Clamp((now - _subjectRightEyeMissingSince.Value).TotalMilliseconds, 0, 60_000);
-        var maxEyeMonotonicMs = Math.Max(currentMonotonicEyeMs, Math.Max(leftMonotonicMs, rightMonotonicMs));
+        var eyeClosureMs = Math.Max(bothEyesClosedMs, Math.Max(leftEyeClosedMs, rightEyeClosedMs));
         // Order matters: two eyes always means open, and single- or no-eye states are only judged
         // when geometry matches the last reliable two-eye frame.
         var eyeState = !analysis.PersonDetected
@@ -76,18 +76,18 @@ public sealed class VisualHealthMonitor
                     ? "OPEN"
                     : !geometryReliable ? "UNRELIABLE"
                     : analysis.EyeCount == 1
-                        ? (leftMonotonicMs >= closureThresholdMs
+                        ? (leftEyeClosedMs >= closureThresholdMs
                             ? "LEFT_EYE_CLOSED_LONG"
-                            : rightMonotonicMs >= closureThresholdMs
+                            : rightEyeClosedMs >= closureThresholdMs
                                 ? "RIGHT_EYE_CLOSED_LONG"
-                                : leftMonotonicMs >= 120
+                                : leftEyeClosedMs >= 120
                                     ? "LEFT_EYE_CLOSED"
-                                    : rightMonotonicMs >= 120
+                                    : rightEyeClosedMs >= 120
                                         ? "RIGHT_EYE_CLOSED"
                                         : "UNRELIABLE")
-                        : currentMonotonicEyeMs >= closureThresholdMs
+                        : bothEyesClosedMs >= closureThresholdMs
                             ? "CLOSED_LONG"
-                            : currentMonotonicEyeMs >= 100
+                            : bothEyesClosedMs >= 100
                                 ? "CLOSED_ESTIMATE"
                                 : "UNRELIABLE";
 
@@ -203,7 +203,7 @@ public sealed class VisualHealthMonitor
             _blinksSession,
             blinkRate,
             eyeState,
-            maxEyeMonotonicMs,
+            eyeClosureMs,
             closureAlert,
             elapsed,
             remaining,
